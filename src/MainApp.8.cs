@@ -1,0 +1,28 @@
+using System.Runtime.InteropServices;
+using System.Windows.Controls;
+using System.Windows;
+using Microsoft.CSharp.RuntimeBinder;
+using System.Security.Principal;
+using System.Windows.Media.Animation;
+using System.Windows.Forms;
+using System.Management;
+namespace Deckhand
+{
+	public partial class MainApp
+	{
+		/// <summary>
+		/// Field order and widths mirror the native struct; four fields total 24 bytes.
+		/// </summary>
+		[StructLayout(LayoutKind.Sequential)]
+		private struct SHQUERYRBINFO
+		{
+			public int cbSize;
+			/// <summary>
+			/// Keeps i64Size at byte offset 8.
+			/// </summary>
+			public int pad;
+			public long i64Size;
+			public long i64NumItems;
+		}
+	}
+}
