@@ -333,6 +333,8 @@ namespace Deckhand
             return p > 0 ? command.Substring(0, p + 4) : command.Split(' ')[0];
         }
 
+        const string ApprovedBase = @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\";
+
         static bool ReadApproved(RegistryKey hive, string subkey, string valueName)
         {
             using (RegistryKey k = hive.OpenSubKey(ApprovedBase + subkey))

@@ -24,5 +24,11 @@ namespace Deckhand
 			public long i64Size;
 			public long i64NumItems;
 		}
+
+		[DllImport("shell32.dll", CharSet = CharSet.Unicode)]
+		private static extern int SHQueryRecycleBin(string pszRootPath, ref SHQUERYRBINFO pSHQueryRBInfo);
+
+		[DllImport("shell32.dll", CharSet = CharSet.Unicode)]
+		private static extern int SHEmptyRecycleBin(System.IntPtr hwnd, string pszRootPath, uint dwFlags);
 	}
 }

@@ -21,6 +21,24 @@ namespace Deckhand
         private System.Collections.Generic.List<CleanRow> _cleanRows = new System.Collections.Generic.List<CleanRow>();
         private System.Collections.Generic.List<StartRow> _startRows = new System.Collections.Generic.List<StartRow>();
 
+        public Window Window { get; private set; }
+        public int ControlCount { get; private set; }
+
+        private string _shotPath;
+        private int _shotTab;
+        private int _busyCount;
+        private bool _cleanLoaded, _startLoaded, _packLoaded;
+
+        private TextBlock _txtCounts, _txtStatus, _tabHdr1, _tabHdr2, _tabHdr3, _tabHdr4, _tabHdr5, _tabHdr6, _tabHdr7;
+        private Button _btnScan, _btnSearch, _btnInstall, _btnBackup, _btnCheckAll, _btnCheckNone, _btnCleanCalc, _btnCleanRun,
+            _btnStartToggle, _btnStartRefresh, _btnStartOpen, _btnVendors, _btnToolRun, _btnPackInstall, _btnPackRefresh;
+        private CheckBox _chkRestore;
+        private TabControl _tabs;
+        private TextBox _txtFilter, _txtLog;
+        private ListView _lvDrivers, _lvUpdates, _lvApps, _lvClean, _lvStart, _lvTools, _lvPack;
+        private StackPanel _pnlNoUpdates;
+        private System.Windows.Shapes.Ellipse _dotBusy;
+
         /// <summary>
         /// Builds the window from the Xaml string and wires every handler. When shotPath is
         /// non-null, Loaded scans, switches to shotTab, saves a PNG to shotPath and closes the
