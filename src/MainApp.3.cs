@@ -73,18 +73,18 @@ namespace Deckhand
 
             status.Report("Fetching the selected drivers...");
             dynamic session = Activator.CreateInstance(Type.GetTypeFromProgID("Microsoft.Update.Session"));
+            dynamic searcher = session.CreateUpdateSearcher();
 
             // Search the Microsoft Update service instead of the default one.
             try
             {
                 dynamic sm = Activator.CreateInstance(Type.GetTypeFromProgID("Microsoft.Update.ServiceManager"));
                 sm.AddService2("7971f918-a847-4430-9279-4a52d1efe18d", 7, "");
-                session.ServerSelection = 3; // ssOthers
-                session.ServiceID = "7971f918-a847-4430-9279-4a52d1efe18d";
+                searcher.ServerSelection = 3; // ssOthers
+                searcher.ServiceID = "7971f918-a847-4430-9279-4a52d1efe18d";
             }
             catch { } // offline or catalog unavailable: fall back to the Windows Update service
 
-            dynamic searcher = session.CreateUpdateSearcher();
             dynamic found = searcher.Search("IsInstalled=0 and IsHidden=0 and Type='Driver'");
 
             dynamic coll = Activator.CreateInstance(Type.GetTypeFromProgID("Microsoft.Update.UpdateColl"));

@@ -360,10 +360,11 @@ namespace Deckhand
                 var statusProgress = new Progress<string>(SetStatus);
                 if (ids.Count > 0)
                 {
-                    // _chkRestore is read here on the UI thread inside the lambda's argument list,
-                    // before the work is sent to the thread pool. The returned tuple holds
-                    // succeeded, failed, and whether a reboot is needed.
-                    var r = await Task.Run(() => InstallDrivers(ids.Select(d => d.UpdateID).ToList(), _chkRestore.IsChecked == true, progress, statusProgress));
+                    // _chkRestore is read here on the UI thread, before the work is sent to the
+                    // thread pool. The returned tuple holds succeeded, failed, and whether a
+                    // reboot is needed.
+                    bool restore = _chkRestore.IsChecked == true;
+                    var r = await Task.Run(() => InstallDrivers(ids.Select(d => d.UpdateID).ToList(), restore, progress, statusProgress));
                     Log("Drivers: " + r.Item1 + " OK, " + r.Item2 + " failed.");
                     reboot = r.Item3;
                 }
@@ -414,9 +415,9 @@ namespace Deckhand
                     Directory.CreateDirectory(folder);
                     int code;
                     var o = RunProcess("pnputil.exe", "/export-driver * \"" + folder + "\"", null, out code);
-                    // The count is the number of oemNN.inf names in pnputil's output, not files on
-                    // disk. The exit code is not checked, so a failed export reports 0 or a
-                    // partial count.
+                    // A non-zero exit code means the export failed and is logged as an error. The
+                    // count is the number of oemNN.inf names in pnputil's output, not files on disk.
+                    if (code != 0) throw new Exception("pnputil failed with exit code " + code + ".");
                     return System.Text.RegularExpressions.Regex.Matches(o, "oem\\d+\\.inf").Count;
                 });
                 Log("Backup done: " + count + " drivers in " + folder);
