@@ -41,8 +41,9 @@ namespace Deckhand
                     // succeed when it was switched off.
                     try { sr.InvokeMethod("Enable", new object[] { Environment.GetEnvironmentVariable("SystemDrive") + "\\" }); } catch { } // already enabled is fine
                     // 12 is the settings-change restore point type and 100 marks the start of a
-                    // system change.
-                    sr.InvokeMethod("CreateRestorePoint", new object[] { "DECKHAND - before driver installation", 12u, 100u });
+                    // system change. A non-zero return value means no restore point was made.
+                    object rc = sr.InvokeMethod("CreateRestorePoint", new object[] { "DECKHAND - before driver installation", 12u, 100u });
+                    if (Convert.ToUInt32(rc) != 0) throw new Exception("CreateRestorePoint returned " + rc + ".");
                     log.Report("Restore point created.");
                 }
                 catch (Exception ex)

@@ -187,13 +187,17 @@ namespace Deckhand
             Busy(true, "Installing the pack...");
             var prog = new Progress<string>(Log);
             int ok = 0, fail = 0;
-            foreach (PackRow p in sel)
+            try
             {
-                SetStatus("Installing: " + p.Name + " (" + (ok + fail + 1) + "/" + sel.Count + ")...");
-                bool good = await Task.Run(() => InstallPackApp(p, prog));
-                if (good) ok++; else fail++;
+                foreach (PackRow p in sel)
+                {
+                    SetStatus("Installing: " + p.Name + " (" + (ok + fail + 1) + "/" + sel.Count + ")...");
+                    bool good = await Task.Run(() => InstallPackApp(p, prog));
+                    if (good) ok++; else fail++;
+                }
+                Log("Starter pack: " + ok + " installed, " + fail + " failed.");
             }
-            Log("Starter pack: " + ok + " installed, " + fail + " failed.");
+            catch (Exception ex) { Log("Starter pack ERROR: " + ex.Message); }
             Busy(false);
             // The rescan runs after Busy(false) because RunPackScan sets the busy state again and
             // clears it itself.
@@ -270,6 +274,10 @@ namespace Deckhand
             };
             using (Process p = Process.Start(psi))
             {
+                // stderr is read on its own as lines arrive, so a tool that writes much to it
+                // cannot fill that pipe and stall; its lines go to the log too.
+                p.ErrorDataReceived += (s, e) => { if (e.Data != null && e.Data.Trim().Length > 1) log.Report("  " + e.Data.Trim()); };
+                p.BeginErrorReadLine();
                 string ln;
                 while ((ln = p.StandardOutput.ReadLine()) != null)
                 {

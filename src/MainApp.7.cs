@@ -68,6 +68,7 @@ namespace Deckhand
                             }
                             catch { lost++; }
                         }
+                        ping.Dispose();
                         // The average covers only replies that arrived. For example, replies of
                         // 10, 12 and 20 ms with one loss give avg 14, min 10, max 20, loss 1/4.
                         if (times.Count > 0) log.Report("  " + t + ": avg " + Math.Round(times.Average()) + " ms (min " + times.Min() + ", max " + times.Max() + "), loss " + lost + "/4");
@@ -378,6 +379,9 @@ namespace Deckhand
             // filled the pipe buffer.
             using (Process p = Process.Start(psi))
             {
+                // stderr is drained in the background, so a child that writes much to it cannot
+                // fill that pipe and stall before closing stdout.
+                p.BeginErrorReadLine();
                 string line;
                 while ((line = p.StandardOutput.ReadLine()) != null)
                 {

@@ -91,6 +91,26 @@ namespace Deckhand.Tests
 
             Assert.Equal(new[] { "  Scan finished.", "  (exit code: 3)" }, log);
         }
+
+        [Fact]
+        public void RunProcessAndToolProc_FinishWhenTheChildWritesMuchToItsErrorStream()
+        {
+            // 200 KB of stderr is more than a pipe buffer holds, so an unread stderr stalls the child.
+            const string args = "-c \"yes err | head -c 200000 >&2; echo done\"";
+            var log = new Lines();
+            int code = -1;
+            string output = null;
+            var run = System.Threading.Tasks.Task.Run(() =>
+            {
+                output = Internals.Call<string>("RunProcess", "sh", args, null, code);
+                Internals.Call<object>("ToolProc", "sh", args, log, null);
+            });
+
+            Assert.True(run.Wait(TimeSpan.FromSeconds(30)), "the child stalled on a full stderr pipe");
+            Assert.Equal("done", output.Trim());
+            Assert.Contains("  done", log);
+            Assert.Contains("  err", log);
+        }
     }
 
     [Collection("Environment")]

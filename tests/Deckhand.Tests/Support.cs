@@ -38,10 +38,10 @@ namespace Deckhand.Tests
         }
     }
 
-    // Collects progress lines at once, on the reporting thread.
+    // Collects progress lines at once, on the reporting thread; stderr lines come from another one.
     internal class Lines : List<string>, IProgress<string>
     {
-        public void Report(string value) { Add(value); }
+        public void Report(string value) { lock (this) Add(value); }
     }
 
     // Sets environment variables for one test and puts the old values back.
