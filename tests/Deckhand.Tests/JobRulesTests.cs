@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Deckhand.Tests
@@ -93,20 +94,21 @@ namespace Deckhand.Tests
         }
 
         [Fact]
-        public void RunProcessAndToolProc_FinishWhenTheChildWritesMuchToItsErrorStream()
+        public async Task RunProcessAndToolProc_FinishWhenTheChildWritesMuchToItsErrorStream()
         {
             // 200 KB of stderr is more than a pipe buffer holds, so an unread stderr stalls the child.
             const string args = "-c \"yes err | head -c 200000 >&2; echo done\"";
             var log = new Lines();
             int code = -1;
             string output = null;
-            var run = System.Threading.Tasks.Task.Run(() =>
+            var run = Task.Run(() =>
             {
                 output = Internals.Call<string>("RunProcess", "sh", args, null, code);
                 Internals.Call<object>("ToolProc", "sh", args, log, null);
             });
 
-            Assert.True(run.Wait(TimeSpan.FromSeconds(30)), "the child stalled on a full stderr pipe");
+            Assert.Same(run, await Task.WhenAny(run, Task.Delay(TimeSpan.FromSeconds(30)))); // else the child stalled
+            await run;
             Assert.Equal("done", output.Trim());
             Assert.Contains("  done", log);
             Assert.Contains("  err", log);
