@@ -4,10 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Management;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
 using Microsoft.Win32;
 
 namespace Deckhand
@@ -34,7 +32,7 @@ namespace Deckhand
                 Log("Cleanable (all categories): " + FmtSize(rows.Sum(r => r.Bytes)) + ".");
             }
             catch (Exception ex) { Log("Calculation ERROR: " + ex.Message); }
-            Busy(false, null);
+            Busy(false);
         }
 
         private async Task RunCleanRun()
@@ -60,7 +58,7 @@ namespace Deckhand
                 Log("Done. Space recovered: " + FmtSize(freed) + ".");
             }
             catch (Exception ex) { Log("Cleanup ERROR: " + ex.Message); }
-            Busy(false, null);
+            Busy(false);
             // Rescan after cleaning so sizes and the tab header show what is left; runs even if
             // cleaning threw.
             await RunCleanCalc();
@@ -274,7 +272,7 @@ namespace Deckhand
                 Log("Startup: " + rows.Count + " entries (registry, folders, scheduled tasks; built-in Microsoft tasks excluded).");
             }
             catch (Exception ex) { Log("Startup ERROR: " + ex.Message); }
-            Busy(false, null);
+            Busy(false);
         }
 
         private async Task ToggleSelectedStart()
@@ -289,7 +287,7 @@ namespace Deckhand
                 Log((target ? "Enabled: " : "Disabled: ") + r.Name + " (reversible - the same mechanism Task Manager uses).");
             }
             catch (Exception ex) { Log("Toggle ERROR: " + ex.Message); }
-            Busy(false, null);
+            Busy(false);
             // Rescan so the list shows the state now stored in the registry rather than an assumed
             // flip.
             await RunStartScan();

@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Management;
 using Microsoft.Win32;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Interop;
 
 namespace Deckhand
 {

@@ -1,17 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Management;
-using System.Security.Principal;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media;
-using Application = System.Windows.Application;
-using Brushes = System.Windows.Media.Brushes;
-using Clipboard = System.Windows.Clipboard;
-using HorizontalAlignment = System.Windows.HorizontalAlignment;
-using MessageBox = System.Windows.MessageBox;
-using Orientation = System.Windows.Controls.Orientation;
-using TextBox = System.Windows.Controls.TextBox;
 
 namespace Deckhand
 {

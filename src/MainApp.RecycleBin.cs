@@ -1,11 +1,4 @@
 using System.Runtime.InteropServices;
-using System.Windows.Controls;
-using System.Windows;
-using Microsoft.CSharp.RuntimeBinder;
-using System.Security.Principal;
-using System.Windows.Media.Animation;
-using System.Windows.Forms;
-using System.Management;
 namespace Deckhand
 {
 	public partial class MainApp

@@ -1,11 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Management;
-using System.Windows;
-using System.Windows.Controls;
-using Microsoft.Win32;
 
 namespace Deckhand
 {

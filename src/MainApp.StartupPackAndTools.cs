@@ -5,13 +5,10 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Management;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
 
 namespace Deckhand
 {
@@ -148,7 +145,7 @@ namespace Deckhand
                 idStart += 1;
                 // The Version column is found by either the English or the Polish header word;
                 // when neither is present the line is not treated as the header.
-                int verStart = IndexOfAny(lines[i], new string[] { "Version", "Wersja" });
+                int verStart = IndexOfAny(lines[i], "Version", "Wersja");
                 if (verStart < 0) continue;
                 for (int j = i + 1; j < lines.Length; j++)
                 {

@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 using System.Windows.Media;
 using System.Threading.Tasks;
 using System.IO;
@@ -27,7 +26,7 @@ namespace Deckhand
             {
                 case "dyski":
                     // HealthStatus per physical disk + S.M.A.R.T. reliability counters
-                    ToolProc("powershell.exe", "-NoProfile -Command \"Get-PhysicalDisk | Select-Object FriendlyName, MediaType, BusType, HealthStatus, @{n='SizeGB';e={[math]::Round($_.Size/1GB)}} | Format-Table -AutoSize | Out-String -Width 200; try { Get-PhysicalDisk | Get-StorageReliabilityCounter -ErrorAction Stop | Select-Object DeviceId, Temperature, Wear, ReadErrorsTotal, WriteErrorsTotal | Format-Table -AutoSize | Out-String -Width 200 } catch { 'Reliability counters unavailable on this system.' }\"", log, null);
+                    ToolProc("powershell.exe", "-NoProfile -Command \"Get-PhysicalDisk | Select-Object FriendlyName, MediaType, BusType, HealthStatus, @{n='SizeGB';e={[math]::Round($_.Size/1GB)}} | Format-Table -AutoSize | Out-String -Width 200; try { Get-PhysicalDisk | Get-StorageReliabilityCounter -ErrorAction Stop | Select-Object DeviceId, Temperature, Wear, ReadErrorsTotal, WriteErrorsTotal | Format-Table -AutoSize | Out-String -Width 200 } catch { 'Reliability counters unavailable on this system.' }\"", log);
                     log.Report("HealthStatus other than Healthy, or growing read/write errors = back up your data and plan a replacement.");
                     break;
 
@@ -35,7 +34,7 @@ namespace Deckhand
                     status.Report("DISM is repairing the component store (this can take a while)...");
                     // DISM runs before SFC because SFC repairs files from the component store that
                     // DISM has just restored.
-                    ToolProc("DISM.exe", "/Online /Cleanup-Image /RestoreHealth", log, null);
+                    ToolProc("DISM.exe", "/Online /Cleanup-Image /RestoreHealth", log);
                     status.Report("SFC is verifying system files...");
                     // sfc writes its output as UTF-16
                     ToolProc("sfc.exe", "/scannow", log, Encoding.Unicode);
@@ -43,8 +42,8 @@ namespace Deckhand
                     break;
 
                 case "siec":
-                    ToolProc("ipconfig.exe", "/flushdns", log, null);
-                    ToolProc("netsh.exe", "winsock reset", log, null);
+                    ToolProc("ipconfig.exe", "/flushdns", log);
+                    ToolProc("netsh.exe", "winsock reset", log);
                     log.Report("Network reset done. Changes fully apply after a restart.");
                     break;
 
@@ -63,7 +62,7 @@ namespace Deckhand
                                 // unreachable target can take about 12 seconds before the next one
                                 // starts.
                                 var r = ping.Send(t, 3000);
-                                if (r.Status == System.Net.NetworkInformation.IPStatus.Success) times.Add(r.RoundtripTime);
+                                if (r.Status == IPStatus.Success) times.Add(r.RoundtripTime);
                                 else lost++;
                             }
                             catch { lost++; }
@@ -79,7 +78,7 @@ namespace Deckhand
 
                 case "bateria":
                     string brep = Path.Combine(desktop, "battery-report.html");
-                    ToolProc("powercfg.exe", "/batteryreport /output \"" + brep + "\"", log, null);
+                    ToolProc("powercfg.exe", "/batteryreport /output \"" + brep + "\"", log);
                     // The battery report's existence is the only success signal, since ToolProc
                     // returns nothing that is checked here.
                     if (File.Exists(brep))
@@ -112,7 +111,7 @@ namespace Deckhand
                 case "explorer":
                     // Explorer is force-killed and then started again through the shell. The
                     // desktop and taskbar are missing between these two steps.
-                    ToolProc("taskkill.exe", "/f /im explorer.exe", log, null);
+                    ToolProc("taskkill.exe", "/f /im explorer.exe", log);
                     Process.Start(new ProcessStartInfo("explorer.exe") { UseShellExecute = true });
                     log.Report("Explorer restarted.");
                     break;
@@ -133,7 +132,7 @@ namespace Deckhand
 
                 case "bledy":
                     // recent critical/error entries from the System log
-                    ToolProc("powershell.exe", "-NoProfile -Command \"try { Get-WinEvent -FilterHashtable @{LogName='System'; Level=1,2; StartTime=(Get-Date).AddDays(-1)} -MaxEvents 12 -ErrorAction Stop | Select-Object TimeCreated, ProviderName, Id | Format-Table -AutoSize | Out-String -Width 200 } catch { 'No critical errors in the last 24 hours - a good sign.' }\"", log, null);
+                    ToolProc("powershell.exe", "-NoProfile -Command \"try { Get-WinEvent -FilterHashtable @{LogName='System'; Level=1,2; StartTime=(Get-Date).AddDays(-1)} -MaxEvents 12 -ErrorAction Stop | Select-Object TimeCreated, ProviderName, Id | Format-Table -AutoSize | Out-String -Width 200 } catch { 'No critical errors in the last 24 hours - a good sign.' }\"", log);
                     log.Report("A repeating ProviderName points to the culprit - e.g. disk = a drive, DriverFrameworks = a driver.");
                     break;
 
@@ -203,7 +202,7 @@ namespace Deckhand
             catch (Exception ex) { Log("Hardware detection ERROR: " + ex.Message); }
             // The busy state is cleared before any early return, so the UI never stays locked when
             // detection fails.
-            Busy(false, null);
+            Busy(false);
 
             if (links == null || links.Count == 0)
             {
@@ -435,7 +434,7 @@ namespace Deckhand
                     string line = lines[k];
                     // The dashed separator under the header is skipped instead of ending the
                     // table.
-                    if (line.TrimStart(new char[0]).StartsWith("-")) continue;
+                    if (line.TrimStart().StartsWith("-")) continue;
                     // A blank line, or one too short to reach the Available column, ends the
                     // table. This stops trailing summary lines such as a package count from being
                     // read as rows.

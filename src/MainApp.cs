@@ -15,11 +15,11 @@ namespace Deckhand
 {
     public partial class MainApp
     {
-        private System.Collections.Generic.List<DriverRow> _allDrivers = new System.Collections.Generic.List<DriverRow>();
-        private System.Collections.Generic.List<UpdateRow> _updateRows = new System.Collections.Generic.List<UpdateRow>();
-        private System.Collections.Generic.List<AppRow> _appRows = new System.Collections.Generic.List<AppRow>();
-        private System.Collections.Generic.List<CleanRow> _cleanRows = new System.Collections.Generic.List<CleanRow>();
-        private System.Collections.Generic.List<StartRow> _startRows = new System.Collections.Generic.List<StartRow>();
+        private List<DriverRow> _allDrivers = new List<DriverRow>();
+        private List<UpdateRow> _updateRows = new List<UpdateRow>();
+        private List<AppRow> _appRows = new List<AppRow>();
+        private List<CleanRow> _cleanRows = new List<CleanRow>();
+        private List<StartRow> _startRows = new List<StartRow>();
 
         public Window Window { get; private set; }
         public int ControlCount { get; private set; }
@@ -49,7 +49,7 @@ namespace Deckhand
             _shotPath = shotPath;
             _shotTab = shotTab;
 
-            Window = (Window)System.Windows.Markup.XamlReader.Parse(Xaml);
+            Window = (Window)XamlReader.Parse(Xaml);
 
             var need = new[] { "txtCounts", "btnScan", "btnSearch", "btnInstall", "btnBackup", "chkRestore", "tabs",
                                "txtFilter", "lvDrivers", "lvUpdates", "lvApps", "lvClean", "lvStart", "pnlNoUpdates",
@@ -61,7 +61,7 @@ namespace Deckhand
             // Counts how many of the named controls the parsed XAML actually contains. The casts
             // below would throw InvalidCast only on a wrong type; a missing name yields null and
             // fails later, when a handler is attached.
-            ControlCount = need.Select(n => (object)Window.FindName(n)).Count(o => o != null);
+            ControlCount = need.Select(n => Window.FindName(n)).Count(o => o != null);
 
             _txtCounts = (TextBlock)Window.FindName("txtCounts");
             _btnScan = (Button)Window.FindName("btnScan");
@@ -246,7 +246,7 @@ namespace Deckhand
             var enc = new System.Windows.Media.Imaging.PngBitmapEncoder();
             enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(rtb));
             // File.Create overwrites any existing file at _shotPath.
-            using (var fs = System.IO.File.Create(_shotPath)) enc.Save(fs);
+            using (var fs = File.Create(_shotPath)) enc.Save(fs);
         }
 
         // ---------------- Actions ----------------
@@ -328,19 +328,19 @@ namespace Deckhand
         {
             // The checked rows are copied before the confirmation dialog. Later ticking or a list
             // refresh cannot change what gets installed.
-            var ids = _updateRows.Where(r => r.Checked).ToList();
+            var drivers = _updateRows.Where(r => r.Checked).ToList();
             var apps = _appRows.Where(r => r.Checked).ToList();
-            if (ids.Count == 0 && apps.Count == 0)
+            if (drivers.Count == 0 && apps.Count == 0)
             {
                 MessageBox.Show("Select at least one item on the DRIVERS or APPS tab.", "DECKHAND",
                     MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
             var sb = new StringBuilder();
-            if (ids.Count > 0)
+            if (drivers.Count > 0)
             {
-                sb.AppendLine("Drivers (" + ids.Count + "):");
-                foreach (var d in ids) sb.AppendLine("  • " + d.Title);
+                sb.AppendLine("Drivers (" + drivers.Count + "):");
+                foreach (var d in drivers) sb.AppendLine("  • " + d.Title);
             }
             if (apps.Count > 0)
             {
@@ -358,13 +358,13 @@ namespace Deckhand
             {
                 var progress = new Progress<string>(Log);
                 var statusProgress = new Progress<string>(SetStatus);
-                if (ids.Count > 0)
+                if (drivers.Count > 0)
                 {
                     // _chkRestore is read here on the UI thread, before the work is sent to the
                     // thread pool. The returned tuple holds succeeded, failed, and whether a
                     // reboot is needed.
                     bool restore = _chkRestore.IsChecked == true;
-                    var r = await Task.Run(() => InstallDrivers(ids.Select(d => d.UpdateID).ToList(), restore, progress, statusProgress));
+                    var r = await Task.Run(() => InstallDrivers(drivers.Select(d => d.UpdateID).ToList(), restore, progress, statusProgress));
                     Log("Drivers: " + r.Item1 + " OK, " + r.Item2 + " failed.");
                     reboot = r.Item3;
                 }
@@ -418,7 +418,7 @@ namespace Deckhand
                     // A non-zero exit code means the export failed and is logged as an error. The
                     // count is the number of oemNN.inf names in pnputil's output, not files on disk.
                     if (code != 0) throw new Exception("pnputil failed with exit code " + code + ".");
-                    return System.Text.RegularExpressions.Regex.Matches(o, "oem\\d+\\.inf").Count;
+                    return Regex.Matches(o, "oem\\d+\\.inf").Count;
                 });
                 Log("Backup done: " + count + " drivers in " + folder);
             }
