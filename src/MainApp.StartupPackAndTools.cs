@@ -12,7 +12,6 @@ using System.Windows;
 
 namespace Deckhand
 {
-    // ---------------------------------------------------------------------------
     public partial class MainApp
     {
         // ============================================================ STARTUP
@@ -25,24 +24,24 @@ namespace Deckhand
         {
             var list = new List<StartRow>();
 
-            // (a) per-user Run autoruns (HKCU)
+            // per-user Run autoruns (HKCU)
             CollectRunKey(Registry.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\Run",
                           "Run", "reg-cu", "Registry (user)", list);
-            // (b) machine-wide Run autoruns (HKLM)
+            // machine-wide Run autoruns (HKLM)
             CollectRunKey(Registry.LocalMachine, @"Software\Microsoft\Windows\CurrentVersion\Run",
                           "Run", "reg-lm", "Registry (machine)", list);
-            // (b2) machine-wide 32-bit Run autoruns (WOW6432Node)
+            // machine-wide 32-bit Run autoruns (WOW6432Node)
             CollectRunKey(Registry.LocalMachine, @"Software\WOW6432Node\Microsoft\Windows\CurrentVersion\Run",
                           "Run32", "reg-lm32", "Registry (machine, 32-bit)", list);
 
-            // (c) per-user Startup folder
+            // per-user Startup folder
             CollectStartupFolder(Environment.GetFolderPath(Environment.SpecialFolder.Startup),
                                  Registry.CurrentUser, "folder-user", "Startup folder (user)", list);
-            // (d) machine-wide Startup folder
+            // machine-wide Startup folder
             CollectStartupFolder(Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup),
                                  Registry.LocalMachine, "folder-common", "Startup folder (common)", list);
 
-            // (e) Task Scheduler tasks
+            // Task Scheduler tasks
             try
             {
                 // The scheduler is reached late-bound through its ProgID; if the COM object cannot
